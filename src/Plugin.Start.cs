@@ -348,6 +348,27 @@ public sealed partial class Plugin : BasePlugin
         Status = "Continuing solo in 1 second";
     }
 
+    /// <summary>
+    /// Releases a held start once it is due: a room hold at the committed local start, a timed hold
+    /// at RequestedStart. A held player that was disposed meanwhile is dropped.
+    /// </summary>
+    internal static void TickStart()
+    {
+        if (pendingPlayer == null) return;
+        if (pendingPlayer.IsDisposed) { ClearPending("disposed"); return; }
+        var due = multiplayerPending
+            ? RequestedStart == null && Client?.StartAtLocalMs is double at && Client.LocalNowMs >= at
+            : RequestedStart is double target && Now >= target;
+        if (!due) return;
+        var player = pendingPlayer;
+        var input = pendingInput;
+        pendingPlayer = null; pendingInput = null;
+        Event("start_released", new { heldMs = (Now - heldSince) * 1000.0, network = multiplayerPending });
+        releasing = true;
+        try { player.Start(input, pendingOffset); }
+        finally { releasing = false; }
+    }
+
     public override bool Unload()
     {
         Leave();

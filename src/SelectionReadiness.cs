@@ -23,6 +23,25 @@ namespace PlatinaLabMultiplayer
                 director.gameObject.scene.handle == (UnityEngine.SceneManagement.SceneHandle)visibleScene;
         }
 
+        /// <summary>
+        /// True only for a visible, initialized selection scene. A changed reason for not being ready
+        /// is logged at most every 5 seconds.
+        /// </summary>
+        internal static bool CanSynchronize(PlatinaLab.Main.Director.SongSelectDirector? director)
+        {
+            var reason = director == null ? "no_director" : !IsVisible(director) ? "not_visible"
+                : director.DataContext == null ? "no_data_context" : director.CarouselModel == null ? "no_carousel_model"
+                : director.SongListManager == null ? "no_song_list" : director.SelectViewPresenter == null ? "no_view_presenter"
+                : !director.IsActiveLayer ? "inactive_layer" : "";
+            if (reason != lastReason && Plugin.Now >= nextReport)
+            {
+                lastReason = reason;
+                nextReport = Plugin.Now + 5;
+                Plugin.Event("selection_readiness", new { ready = reason.Length == 0, reason });
+            }
+            return reason.Length == 0;
+        }
+
         public static void AfterSceneVisible(PlatinaLab.Main.Director.SongSelectDirector __instance)
         {
             SelectionLoadAudit.Visible();

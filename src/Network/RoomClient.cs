@@ -70,7 +70,7 @@ public sealed class RoomClient : IDisposable {
         loadRequested = true; Cancelled = false; Send(new Wire { Kind = "selection", Pattern = pattern });
         Send(new Wire { Kind = "load_request", Round = Round, Pattern = pattern }); Event?.Invoke("client_load_request_sent", new { Round, pattern }); Status = "Requesting all games to load"; return true;
     }
-    public void LoadAccepted(bool spectator) {
+    public void LoadAccepted(bool spectator = false) {
         if (PendingLoad == null || !Loading) return;
         // A role change goes out before the ack, so the server sees the final role by the time it
         // counts acknowledgements.
