@@ -23,17 +23,20 @@ public sealed class FrameBuffer : IBufferWriter<byte>, IDisposable
         }
     }
 
-    public void Advance(int count) => length += count;
+    /// <summary>A frame larger than the peer limit is refused, which closes the sending peer.</summary>
+    public void Advance(int count)
+    {
+        length += count;
+        if (length - 4 > Peer.MaxFrame) throw new InvalidOperationException("frame too large");
+    }
 
-    public Memory<byte> GetMemory(int sizeHint = 0) => buffer.AsMemory(Reserve(sizeHint));
+    public Memory<byte> GetMemory(int sizeHint = 0) { int at = Reserve(sizeHint); return buffer.AsMemory(at); }
 
-    public Span<byte> GetSpan(int sizeHint = 0) => buffer.AsSpan(Reserve(sizeHint));
+    public Span<byte> GetSpan(int sizeHint = 0) { int at = Reserve(sizeHint); return buffer.AsSpan(at); }
 
     int Reserve(int sizeHint)
     {
         int needed = length + Math.Max(sizeHint, 1);
-        // A frame larger than the peer limit is refused, which closes the sending peer.
-        if (needed - 4 > Peer.MaxFrame) throw new InvalidOperationException("frame too large");
         if (needed > buffer.Length)
         {
             var next = ArrayPool<byte>.Shared.Rent(Math.Max(needed, buffer.Length * 2));

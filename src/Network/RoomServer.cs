@@ -46,7 +46,7 @@ public sealed class RoomServer : IDisposable {
     volatile bool disposed;
     public RoomServer(int port, string? code, string? name, double loadTimeoutMs, bool requireLobbyReady) {
         Code = code ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
-        this.name = string.IsNullOrWhiteSpace(name) ? "PLATiNA::LAB Room" : name.Trim();
+        this.name = string.IsNullOrWhiteSpace(name) ? "Multiplayer Room" : name.Trim();
         this.loadTimeoutMs = loadTimeoutMs; this.requireLobbyReady = requireLobbyReady;
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
