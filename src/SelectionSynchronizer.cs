@@ -23,7 +23,7 @@ namespace PlatinaLabMultiplayer
                 // wait as spectators.
                 Reset(); Plugin.Status = "DLC 미보유·미해금 곡 · 자동 관전으로 대기중"; return;
             }
-            bool visible = SelectionReadiness.IsVisible(director);
+            bool visible = director != null && SelectionReadiness.IsVisible(director);
             int step = steps.Next(director?.Pointer.ToInt64() ?? 0, SongIdentity.Song(identity), visible, Plugin.Now);
             if (step == 0 || director == null) return;
             var current = director.PatternListManager?.SelectedPatternInfo;
