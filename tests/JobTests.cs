@@ -288,4 +288,12 @@ public sealed class JobTests(PluginFixture fixture)
         Assert.True(Frames(() => Logged("frame_performance") > 0, 12));
         Assert.InRange(Last("frame_performance").GetProperty("Frames").GetInt32(), 100, 5000);
     }
+
+    [Fact]
+    public void Job19ThePluginStartsTheCompanionWhichShowsTheState()
+    {
+        var log = Path.Combine(fixture.Session, "companion.log");
+        Assert.True(Frames(() => File.Exists(log) && File.ReadAllText(log).Contains("===== "), 15), "companion shows nothing");
+        Assert.True(DesktopBridge.Available);
+    }
 }

@@ -53,10 +53,17 @@ public sealed class PluginFixture : IDisposable
         }
         Game.ChartSeconds = 4;
         Game.Boot(Root, "Tester");
-        var tunnel = Path.Combine(BepInEx.Paths.PluginPath, "PlatinaMultiplayer", "tools", "cloudflared.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(tunnel)!);
-        File.WriteAllText(tunnel, $"#!/bin/sh\nexec '{TunnelPath}' \"$@\"\n");
-        File.SetUnixFileMode(tunnel, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // The programs the plug-in starts, where it looks for them; the companion logs what it shows.
+        void Install(string name, string command)
+        {
+            var path = Path.Combine(BepInEx.Paths.PluginPath, "PlatinaMultiplayer", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, "#!/bin/sh\nexec " + command + "\n");
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Install("tools/cloudflared.exe", $"'{TunnelPath}' \"$@\"");
+        Install("companion/PlatinaMultiplayer.Desktop.exe",
+            $"'{Path.Combine(AppContext.BaseDirectory, "PlatinaMultiplayer.Desktop")}' \"$@\" < /dev/null > \"$1/companion.log\" 2>&1");
         int port = FreePort();
         Base = "http://127.0.0.1:" + port;
         directory = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RoomDirectory"), port.ToString())
