@@ -126,6 +126,27 @@ public sealed class RoomJobTests
         var row = rooms.Single(r => r.Code == same.Server.Code);
         Assert.Equal((1, 8, same.Server.Port, same.Room.Address), (row.Members, row.Capacity, row.Port, row.Address));
         Assert.DoesNotContain(rooms, r => r.Code == other.Server.Code);
+        same.Dispose();
+        Assert.DoesNotContain(InternetRoom.Scan(Plugin.BuildFingerprint).Result, r => r.Room.Code == same.Server.Code);
+    }
+
+    [Fact]
+    public void WithoutADirectoryScanFailsAndHostingStillWorks()
+    {
+        fixture.UseDirectory(false);
+        try
+        {
+            fixture.Command("scan");
+            Assert.True(PluginFixture.Frames(() => State().ScanStatus.Contains("room-directory.txt")), State().ScanStatus);
+            fixture.Command("host", name: Me, port: PluginFixture.FreePort().ToString());
+            Assert.True(PluginFixture.Frames(() => Plugin.Internet?.Status?.StartsWith("No room directory set") == true, 30), Why());
+            using var guest = new RoomClient();
+            _ = guest.ConnectInternet(Plugin.Internet!.Address!, Plugin.RoomCode, "Guest", Plugin.BuildFingerprint);
+            Assert.True(PluginFixture.Frames(() => guest.Joined && Plugin.Client!.Members == 2, 20, guest), guest.Status);
+            using var broken = new InternetRoom(Plugin.Server!, Path.Combine(Path.GetTempPath(), "no-such-tunnel"));
+            Assert.StartsWith("Tunnel failed", broken.Status);
+        }
+        finally { fixture.UseDirectory(true); fixture.ToSelection(); }
     }
 
     [Fact]
