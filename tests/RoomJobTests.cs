@@ -334,7 +334,7 @@ public sealed class RoomJobTests
         fixture.Command("overlayChatMode", "panel");
         Assert.True(h.Run(() => Game.Gui.Any(g => g.Text == "채팅\n" + Me + ": hello"), 5), string.Join("\n", Game.Drawn));
         fixture.Command("overlayChatMode", "flow");
-        Assert.True(h.Run(() => State().Overlay.ChatMode == "flow") && h.Host.SendChat("wave"));
+        Assert.True(h.Run(() => LiveOverlay.Settings.ChatMode == "flow") && h.Host.SendChat("wave"));
         Assert.True(h.Run(() => Game.Gui.Any(g => g.Text == "Host: wave") && !Game.Gui.Any(g => g.Text.StartsWith("채팅")), 5),
             string.Join("\n", Game.Drawn));
         fixture.ToSelection();
