@@ -33,8 +33,6 @@ public sealed class InternetRoom : IDisposable
     public string? Status => status;
     /// <summary>The room's wss:// address once the tunnel has announced it.</summary>
     public string? Address => address;
-    /// <summary>The loopback origin port the tunnel forwards to.</summary>
-    public int Port { get; }
 
     /// <summary>The directory's base URL: the first non-blank line of room-directory.txt in the data folder.</summary>
     public static string SettingPath => Path.Combine(Plugin.DataDir, "room-directory.txt");
@@ -43,14 +41,14 @@ public sealed class InternetRoom : IDisposable
     {
         this.server = server;
         listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         _ = AcceptLoop();
         status = "Tunnel starting";
         try
         {
             var info = new ProcessStartInfo(cloudflaredPath)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { "tunnel", "--url", "http://127.0.0.1:" + Port }) info.ArgumentList.Add(argument);
+            foreach (var argument in new[] { "tunnel", "--url", "http://127.0.0.1:" + port }) info.ArgumentList.Add(argument);
             tunnel = new Process { StartInfo = info, EnableRaisingEvents = true };
             tunnel.OutputDataReceived += (_, e) => Read(e.Data);
             tunnel.ErrorDataReceived += (_, e) => Read(e.Data);
