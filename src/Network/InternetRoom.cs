@@ -103,13 +103,20 @@ public sealed class InternetRoom : IDisposable
     {
         while (!stop.IsCancellationRequested && tunnel is { HasExited: false })
         {
+            var room = server.Listing();
+            // The room's build is known once its host has joined; until then it is not listed.
+            if (room.Build.Length == 0)
+            {
+                try { await Task.Delay(100, stop.Token); } catch (OperationCanceledException) { return; }
+                continue;
+            }
             string? line;
             try
             {
                 if (DirectoryBase() is not { } directory) line = "No room directory set; room not listed (" + wss + ")";
                 else
                 {
-                    var body = JsonSerializer.Serialize(new DiscoveredRoom(server.Listing(), wss));
+                    var body = JsonSerializer.Serialize(new DiscoveredRoom(room, wss));
                     using var content = new StringContent(body, Encoding.UTF8, "application/json");
                     using var response = await Http.PostAsync(directory + "/rooms", content, stop.Token);
                     response.EnsureSuccessStatusCode();
