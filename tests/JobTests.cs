@@ -29,8 +29,7 @@ public sealed class JobTests(PluginFixture fixture)
     static string Data(string file) => File.ReadAllText(Path.Combine(Plugin.DataDir, file));
     static T Saved<T>(string file) => JsonSerializer.Deserialize<T>(Data(file))!;
     static int First(string kind) => File.ReadLines(Events).ToList().FindIndex(l => l.Contains($"\"kind\":\"{kind}\""));
-    static JsonElement Last(string kind) =>
-        JsonDocument.Parse(File.ReadLines(Events).Last(l => l.Contains($"\"kind\":\"{kind}\""))).RootElement.GetProperty("data");
+    static JsonElement Last(string kind) => PluginFixture.LastEvent(kind).GetProperty("data");
 
     static void Run(double seconds)
     {

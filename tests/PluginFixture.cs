@@ -133,9 +133,15 @@ public sealed class PluginFixture : IDisposable
 
     public DesktopState State() => JsonSerializer.Deserialize<DesktopState>(File.ReadAllText(Path.Combine(Session, "state.json")))!;
 
+    /// <summary>The plug-in's events.jsonl lines of this kind, oldest first.</summary>
+    static IEnumerable<string> Events(string kind) =>
+        File.ReadLines(Path.Combine(Plugin.DataDir, "events.jsonl")).Where(line => line.Contains($"\"kind\":\"{kind}\""));
+
     /// <summary>How many events of this kind the plug-in has logged so far.</summary>
-    public static int Logged(string kind) =>
-        File.ReadLines(Path.Combine(Plugin.DataDir, "events.jsonl")).Count(line => line.Contains($"\"kind\":\"{kind}\""));
+    public static int Logged(string kind) => Events(kind).Count();
+
+    /// <summary>The newest event of this kind, whole (timeUtc, elapsed, kind, data).</summary>
+    public static JsonElement LastEvent(string kind) => JsonDocument.Parse(Events(kind).Last()).RootElement;
 
     public void Dispose() { try { directory.Kill(); directory.Dispose(); } catch (Exception) { } }
 }

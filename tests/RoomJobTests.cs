@@ -112,9 +112,6 @@ public sealed class RoomJobTests
         return (at!.Value, hostAt!.Value);
     }
 
-    static JsonElement LastEvent(string kind) => JsonDocument.Parse(File.ReadLines(Path.Combine(Plugin.DataDir, "events.jsonl"))
-        .Last(l => l.Contains($"\"kind\":\"{kind}\""))).RootElement;
-
     [Fact]
     public void Job04ScanListsRoomsOfTheSameBuildOnly()
     {
@@ -204,7 +201,7 @@ public sealed class RoomJobTests
         using var h = HostInTest();
         JoinPluginByCode(h);
         var (at, hostAt) = StartRound(h);
-        var start = LastEvent("native_start");
+        var start = PluginFixture.LastEvent("native_start");
         Assert.True(start.GetProperty("data").GetProperty("wasHeldForNetwork").GetBoolean());
         Assert.InRange(start.GetProperty("elapsed").GetDouble() * 1000 - at, 0, 50);
         Assert.InRange(Math.Abs(at - hostAt), 0, 50);
