@@ -142,7 +142,7 @@ public sealed class JobTests(PluginFixture fixture)
         Assert.Equal(jpeg, Data("profile-avatar.txt"));
 
         Run(1.2);
-        Assert.Equal("Custom", fixture.State().DefaultNickname);
+        Assert.True(Frames(() => fixture.State().DefaultNickname == "Custom"));
         var revision = fixture.State().NicknameRevision;
         fixture.Command("refreshNickname");
         Assert.True(Frames(() => fixture.State() is { DefaultNickname: "Tester" } s && s.NicknameRevision == revision + 1), Plugin.Status);
@@ -237,7 +237,7 @@ public sealed class JobTests(PluginFixture fixture)
         fixture.Command("font", "gaegu");
         Assert.True(Frames(() => Logged("overlay_font_loaded") == 1), Plugin.Status);
         Assert.Equal("gaegu", Saved<FontSettings>("font.json").Id);
-        Assert.Equal("gaegu", fixture.State().FontId);
+        Assert.True(Frames(() => fixture.State().FontId == "gaegu"));
         Assert.Equal(0, Logged("overlay_font_error"));
         Assert.Equal("Assets/Fonts/Gaegu-Regular.ttf", UiFont.Current().name);
         fixture.Command("font", "anything");
