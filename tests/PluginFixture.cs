@@ -1,3 +1,4 @@
+extern alias companion;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -10,6 +11,7 @@ using PlatinaLabMultiplayer.Desktop;
 using PlatinaLabMultiplayer.Network;
 using StandIn;
 using Xunit;
+using C = companion::PlatinaLabMultiplayer.Desktop;
 
 namespace PlatinaMultiplayer.Tests;
 
@@ -27,7 +29,6 @@ public sealed class PluginFixture : IDisposable
     public readonly string Root = Directory.CreateTempSubdirectory("plugin-tests-").FullName, Base, Session;
     public readonly string TunnelPath = Path.Combine(AppContext.BaseDirectory, "Tunnel");
     readonly Process directory;
-    long commandNumber;
 
     [DllImport("libc", EntryPoint = "setenv")] static extern int SetNative(string name, string value, int overwrite);
 
@@ -124,12 +125,8 @@ public sealed class PluginFixture : IDisposable
     }
 
     /// <summary>A command as the companion gives it: a JSON file in the session's commands folder.</summary>
-    public void Command(string action, string value = "", string name = "", string code = "", string port = "27841")
-    {
-        var file = Path.Combine(Session, "commands", $"{DateTime.UtcNow.Ticks:D19}-{++commandNumber:D6}");
-        File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(new DesktopCommand(action, value, name, Port: port, Code: code)));
-        File.Move(file + ".tmp", file + ".json");
-    }
+    public void Command(string action, string value = "", string name = "", string code = "", string port = "27841") =>
+        C.Companion.WriteCommand(Path.Combine(Session, "commands"), new C.DesktopCommand(action, value, name, Port: port, Code: code));
 
     public DesktopState State() => JsonSerializer.Deserialize<DesktopState>(File.ReadAllText(Path.Combine(Session, "state.json")))!;
 

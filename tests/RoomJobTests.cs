@@ -93,13 +93,13 @@ public sealed class RoomJobTests
 
     /// <summary>READY, the host's start and the plug-in's load up to its released native start; the
     /// plug-in's and the host's committed local start times.</summary>
-    (double Plugin, double Host) StartRound(Hosted h, string pattern = Dawn)
+    (double Plugin, double Host) StartRound(Hosted h)
     {
-        Lobby(h, pattern);
+        Lobby(h, Dawn);
         int calls = Plugin.StartCalls;
         bool held = false;
         double? at = null, hostAt = null;
-        Assert.True(h.Host.RequestLoad(pattern), h.Host.Status);
+        Assert.True(h.Host.RequestLoad(Dawn), h.Host.Status);
         Assert.True(h.Run(() =>
         {
             held |= Plugin.HasPending;

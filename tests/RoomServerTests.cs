@@ -12,17 +12,8 @@ public class RoomServerTests
     const string P = "song1/0/4/0", Build = "build-1";
 
     /// <summary>Pumps the clients until the condition holds; fails after 10 s.</summary>
-    static void Pump(Func<bool> until, params RoomClient[] clients)
-    {
-        var deadline = Clock.Ms + 10_000;
-        while (true)
-        {
-            foreach (var c in clients) c.Pump();
-            if (until()) return;
-            if (Clock.Ms > deadline) throw new TimeoutException("condition not reached");
-            Thread.Sleep(5);
-        }
-    }
+    static void Pump(Func<bool> until, params RoomClient[] clients) =>
+        Assert.True(PluginFixture.Until(() => { foreach (var c in clients) c.Pump(); return until(); }, 10), "condition not reached");
 
     static RoomClient Join(RoomServer server, string name, string build = Build, string? code = null)
     {
