@@ -4,11 +4,9 @@
 # its companion in a tmux window of its own.
 set -euo pipefail
 cd "$(dirname "$0")"
-mkdir -p run/certs
-[ -f run/certs/cert.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout run/certs/key.pem -out run/certs/cert.pem \
-  -days 30 -subj /CN=localhost -addext subjectAltName=DNS:localhost 2>/dev/null
+source certs.sh
 dotnet build PlatinaMultiplayer.slnx -v q -nologo
-env=(-e TUNNEL_CERT="$PWD/run/certs/cert.pem" -e TUNNEL_KEY="$PWD/run/certs/key.pem" -e SSL_CERT_FILE="$PWD/run/certs/cert.pem")
+env=(-e TUNNEL_CERT="$TUNNEL_CERT" -e TUNNEL_KEY="$TUNNEL_KEY" -e SSL_CERT_FILE="$SSL_CERT_FILE")
 for player in Alice Bob; do
   mkdir -p "run/$player/BepInEx/PlatinaMultiplayer"
   echo "http://127.0.0.1:8787" > "run/$player/BepInEx/PlatinaMultiplayer/room-directory.txt"
