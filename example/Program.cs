@@ -35,10 +35,11 @@ Wrapper(Path.Combine(plugin, "tools", "cloudflared.exe"),
 
 new PlatinaLabMultiplayer.Plugin().Load();
 
+const string Commands = "commands: charts, pick <i>, start, confirm, cancel, pause, resume, leave, result, status, overlay, mouse <x> <y> down|up, quit";
 var lines = new ConcurrentQueue<string>();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; lines.Enqueue("quit"); };
 new Thread(() => { for (string? line; (line = Console.ReadLine()) != null;) lines.Enqueue(line); }) { IsBackground = true }.Start();
-Console.WriteLine("commands: charts, pick <i>, start, confirm, cancel, pause, resume, leave, result, status, overlay, quit");
+Console.WriteLine(Commands);
 
 var clock = Stopwatch.StartNew();
 var scene = "";
@@ -64,7 +65,7 @@ bool Handle(string[] words)
         case "pick" when words.Length > 1 && int.TryParse(words[1], out var i) && i >= 0 && i < Game.Charts.Count:
             Console.WriteLine(Game.Pick(i) ? $"picked {Game.Describe(Game.Charts[i])}" : "pick refused");
             break;
-        case "start": Console.WriteLine(Game.PressStart() ? "start pressed: loading" : "start did not begin loading"); break;
+        case "start": Game.PressStart(); Console.WriteLine("start pressed"); break;
         case "confirm" or "cancel": Console.WriteLine(Game.AnswerWarning(words[0] == "confirm") ? "answered the plus warning" : "no plus warning shown"); break;
         case "pause": Game.Pause(); break;
         case "resume": Game.Resume(); break;
@@ -72,8 +73,13 @@ bool Handle(string[] words)
         case "result": Game.LeaveResult(); break;
         case "status": Console.WriteLine(Game.Status()); break;
         case "overlay": foreach (var drawn in Game.Drawn) Console.WriteLine(drawn); break;
+        // x and y as `overlay` prints them, from the top left; the Input System counts y from the bottom.
+        case "mouse" when words.Length > 1 && words[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var x, var y, var button] && button is "down" or "up"
+            && float.TryParse(x, out var mx) && float.TryParse(y, out var my):
+            Game.SetMouse(mx, UnityEngine.Screen.height - my, button == "down");
+            break;
         case "quit": return false;
-        default: Console.WriteLine("commands: charts, pick <i>, start, confirm, cancel, pause, resume, leave, result, status, overlay, quit"); break;
+        default: Console.WriteLine(Commands); break;
     }
     return true;
 }

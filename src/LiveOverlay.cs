@@ -257,7 +257,8 @@ internal static class LiveOverlay
         {
             // Writing to a temporary file and then moving it over the target means a failed write
             // leaves the previous file whole. Editing is always saved as false.
-            SettingsFile.Save(FilePath, Settings with { Editing = false });
+            File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(Settings with { Editing = false }));
+            File.Move(FilePath + ".tmp", FilePath, true);
         }
         catch (Exception e) { Plugin.Event("overlay_save_error", new { error = e.Message }); }
     }

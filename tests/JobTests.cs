@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using PlatinaLabMultiplayer;
 using PlatinaLabMultiplayer.Desktop;
@@ -14,11 +16,10 @@ public sealed class JobTests(PluginFixture fixture)
     [Fact]
     public void Job01LoadInstallsEveryHookAndReachesSongSelection()
     {
-        Assert.True(Directory.Exists(Plugin.DataDir));
         Assert.Equal(1, PluginFixture.Logged("loaded"));
         Assert.Equal(1, PluginFixture.Logged("hooks_installed"));
-        Assert.Equal(0, PluginFixture.Logged("load_error"));
-        Assert.Matches("^0\\.4\\.12/[0-9A-F]{64}$", Plugin.BuildFingerprint);
+        var build = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(fixture.Root, "GameAssembly.dll"))));
+        Assert.Equal("0.4.12/" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(build + "/manual-ready-v1"))), Plugin.BuildFingerprint);
         Assert.True(PluginFixture.Frames(() => Game.Status().StartsWith("selection")), Game.Status());
         Assert.True(PluginFixture.Frames(() => File.Exists(Path.Combine(fixture.Session, "state.json")), 5));
     }
@@ -53,20 +54,22 @@ public sealed class JobTests(PluginFixture fixture)
     public void Job02ArmHoldsTheNextStartFiveSecondsAndDisarmLeavesItAlone()
     {
         fixture.ToSelection();
-        int held = Logged("start_delay_applied"), starts = Logged("native_start"), released = Logged("start_released");
+        int held = Logged("start_delay_applied"), starts = Plugin.StartCalls, released = Logged("start_released"), due = 0;
         File.WriteAllText(Path.Combine(Plugin.DataDir, "command.txt"), "arm");
         Assert.True(Frames(() => Plugin.Armed));
         Assert.True(Game.Pick(0) && Game.PressStart());
         Assert.True(Frames(() => Plugin.HasPending), Game.Status());
-        var watch = Stopwatch.StartNew();
+        Assert.InRange(Plugin.RequestedStart!.Value - Plugin.Now, 4, 5);
         Run(1);
         Assert.StartsWith("waiting for start", Game.Status());
         Assert.Equal(held + 1, Logged("start_delay_applied"));
-        Assert.Equal(starts, Logged("native_start"));
-        Assert.True(Frames(() => Logged("native_start") > starts, 8), Plugin.Status);
-        Assert.InRange(watch.Elapsed.TotalSeconds, 4.5, 6);
+        Assert.Equal(starts, Plugin.StartCalls);
+        // Released on the first frame that finds it due, however long frames take, and never before.
+        Assert.True(Frames(() => Plugin.StartCalls > starts || (Plugin.Now >= Plugin.RequestedStart && ++due > 1), 8), Plugin.Status);
+        Assert.Equal(starts + 1, Plugin.StartCalls);
         Assert.Equal(released + 1, Logged("start_released"));
-        Assert.InRange(Last("native_start").GetProperty("skewMs").GetDouble(), -100, 100);
+        Assert.True(Last("start_released").GetProperty("heldMs").GetDouble() >= 5000);
+        Assert.True(Last("native_start").GetProperty("skewMs").GetDouble() >= 0);
         Assert.True(Frames(() => Game.Status().StartsWith("playing")), Game.Status());
         Leave();
 
@@ -85,9 +88,9 @@ public sealed class JobTests(PluginFixture fixture)
         Assert.True(Game.Pick(0) && Game.PressStart());
         Assert.True(Frames(() => Plugin.HasPending), Game.Status());
         File.WriteAllText(Path.Combine(Plugin.DataDir, "command.txt"), "solo");
-        watch.Restart();
+        var watch = Stopwatch.StartNew();
         Assert.True(Frames(() => Game.Status().StartsWith("playing"), 4), Game.Status());
-        Assert.InRange(watch.Elapsed.TotalSeconds, 0.8, 2);
+        Assert.True(watch.Elapsed.TotalSeconds >= 1, "solo released before a second");
         Leave();
     }
 

@@ -13,6 +13,9 @@ using StandIn;
 using Xunit;
 using C = companion::PlatinaLabMultiplayer.Desktop;
 
+// The plug-in's collection and the other tests disturb each other's timing when run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PlatinaMultiplayer.Tests;
 
 [CollectionDefinition("plugin")]
@@ -53,6 +56,8 @@ public sealed class PluginFixture : IDisposable
             SetNative("SSL_CERT_FILE", cert, 1);
         }
         Game.ChartSeconds = 4;
+        // A game build of its own, so the fingerprint shows that it was read from this file.
+        File.WriteAllText(Path.Combine(Root, "GameAssembly.dll"), Root);
         Game.Boot(Root, "Tester");
         // The programs the plug-in starts, where it looks for them; the companion logs what it shows.
         void Install(string name, string command)

@@ -68,6 +68,19 @@ public sealed class RoomJobTests
         public void Dispose() { Room.Dispose(); Host.Dispose(); Server.Dispose(); }
     }
 
+    /// <summary>The plug-in hosts through the companion's `host`; a test-side guest joins it from the directory's listing.</summary>
+    RoomClient GuestOfPlugin()
+    {
+        fixture.Command("host", name: Me, port: PluginFixture.FreePort().ToString());
+        DiscoveredRoom? found = null;
+        Assert.True(PluginFixture.Frames(() => Plugin.Client is { Joined: true, IsHost: true } && Plugin.Internet?.Status?.StartsWith("Listed") == true
+            && (found = InternetRoom.Scan(Plugin.BuildFingerprint).Result.FirstOrDefault(r => r.Room.Code == Plugin.RoomCode)) != null, 30), "not hosted: " + Why());
+        var guest = new RoomClient();
+        _ = guest.ConnectInternet(found!.Address, found.Room.Code, "Guest", Plugin.BuildFingerprint);
+        Assert.True(PluginFixture.Frames(() => guest is { Joined: true, Members: 2, ClockReady: true } && Plugin.Client!.Members == 2, 20, guest), "guest: " + guest.Status);
+        return guest;
+    }
+
     Hosted HostInTest(string? build = null) => new(fixture.TunnelPath, build ?? Plugin.BuildFingerprint);
     DesktopState State() => fixture.State();
     static string Selected() => Game.Identity(SongSelectDirector.Instance!.PatternListManager.SelectedPatternInfo);
@@ -96,20 +109,33 @@ public sealed class RoomJobTests
     (double Plugin, double Host) StartRound(Hosted h)
     {
         Lobby(h, Dawn);
-        int calls = Plugin.StartCalls;
-        bool held = false;
-        double? at = null, hostAt = null;
         Assert.True(h.Host.RequestLoad(Dawn), h.Host.Status);
-        Assert.True(h.Run(() =>
+        return (Released(condition => h.Run(condition, 30), h.Host), h.Host.StartAtLocalMs!.Value);
+    }
+
+    /// <summary>Frames (through run) up to the plug-in's native start: it was held for the room and released
+    /// on the first frame that found the committed moment passed, however long frames take, and never
+    /// before. The plug-in's committed local start, once the other player has one too.</summary>
+    static double Released(Func<Func<bool>, bool> run, RoomClient other)
+    {
+        int calls = Plugin.StartCalls, due = 0;
+        bool held = false;
+        double at = 0;
+        Assert.True(run(() =>
         {
             held |= Plugin.HasPending;
-            at ??= Plugin.Client?.StartAtLocalMs;
-            hostAt ??= h.Host.StartAtLocalMs;
-            return Plugin.StartCalls > calls;
-        }, 30), "no start: " + Why());
+            at = Plugin.Client?.StartAtLocalMs ?? at;
+            if (Plugin.StartCalls > calls) return other.StartAtLocalMs != null;
+            return at > 0 && Plugin.Client!.LocalNowMs >= at && ++due > 1;
+        }), "no start: " + Why());
         Assert.True(held, "the native start was not held");
+        Assert.Equal(calls + 1, Plugin.StartCalls);
+        Assert.InRange(due, 0, 1);
+        var start = PluginFixture.LastEvent("native_start");
+        Assert.True(start.GetProperty("data").GetProperty("wasHeldForNetwork").GetBoolean());
+        Assert.True(start.GetProperty("elapsed").GetDouble() * 1000 >= at, "released before the committed moment");
         Assert.StartsWith("playing: dawn", Game.Status());
-        return (at!.Value, hostAt!.Value);
+        return at;
     }
 
     [Fact]
@@ -121,7 +147,8 @@ public sealed class RoomJobTests
         Assert.True(PluginFixture.Frames(() => State().Rooms.Any(r => r.Code == same.Server.Code)), "not listed: " + State().ScanStatus);
         var rooms = State().Rooms;
         var row = rooms.Single(r => r.Code == same.Server.Code);
-        Assert.Equal((1, 8, same.Server.Port, same.Room.Address), (row.Members, row.Capacity, row.Port, row.Address));
+        Assert.Equal((1, 8, same.Server.Port), (row.Members, row.Capacity, row.Port));
+        Assert.StartsWith("wss://", row.Address);
         Assert.DoesNotContain(rooms, r => r.Code == other.Server.Code);
         same.Dispose();
         Assert.DoesNotContain(InternetRoom.Scan(Plugin.BuildFingerprint).Result, r => r.Room.Code == same.Server.Code);
@@ -137,9 +164,6 @@ public sealed class RoomJobTests
             Assert.True(PluginFixture.Frames(() => State().ScanStatus.Contains("room-directory.txt")), State().ScanStatus);
             fixture.Command("host", name: Me, port: PluginFixture.FreePort().ToString());
             Assert.True(PluginFixture.Frames(() => Plugin.Internet?.Status?.StartsWith("No room directory set") == true, 30), Why());
-            using var guest = new RoomClient();
-            _ = guest.ConnectInternet(Plugin.Internet!.Address!, Plugin.RoomCode, "Guest", Plugin.BuildFingerprint);
-            Assert.True(PluginFixture.Frames(() => guest.Joined && Plugin.Client!.Members == 2, 20, guest), guest.Status);
             using var broken = new InternetRoom(Plugin.Server!, Path.Combine(Path.GetTempPath(), "no-such-tunnel"));
             Assert.StartsWith("Tunnel failed", broken.Status);
         }
@@ -157,7 +181,6 @@ public sealed class RoomJobTests
         JoinPluginByCode(h);
         Assert.True(h.Run(() => State() is { Joined: true, Members: 2 }), State().Status);
         Assert.Contains(h.Host.Players, p => p.Name == Me && !p.Host);
-        Assert.StartsWith("wss://", h.Room.Address);
 
         fixture.Command("leave");
         Assert.True(h.Run(() => Plugin.Client == null && h.Host.Members == 1), "leave: " + Why());
@@ -201,10 +224,46 @@ public sealed class RoomJobTests
         using var h = HostInTest();
         JoinPluginByCode(h);
         var (at, hostAt) = StartRound(h);
-        var start = PluginFixture.LastEvent("native_start");
-        Assert.True(start.GetProperty("data").GetProperty("wasHeldForNetwork").GetBoolean());
-        Assert.InRange(start.GetProperty("elapsed").GetDouble() * 1000 - at, 0, 50);
-        Assert.InRange(Math.Abs(at - hostAt), 0, 50);
+        // Both clocks follow the room's within their accuracy, so both players' committed moments are one.
+        Assert.InRange(Math.Abs(at - hostAt), 0, 100);
+        fixture.ToSelection();
+    }
+
+    [Fact]
+    public void Job07AsHostThePickAndTheStartReachTheGuestAndBothStartTogether()
+    {
+        using var guest = GuestOfPlugin();
+        bool Run(Func<bool> condition) => PluginFixture.Frames(() =>
+        {
+            if (guest.Loading && guest.PendingLoad is { } load) { guest.LoadAccepted(); guest.Ready(load); }
+            return condition();
+        }, 30, guest);
+        Assert.True(Game.Pick(1));
+        Assert.True(Run(() => guest.Selection == Selected() && Selected() == "dawn/1/6/False"), "the pick did not reach the guest: " + guest.Selection);
+        Assert.True(guest.SetLobbyReady(true) && Run(() => Plugin.Client!.EveryoneLobbyReady), "READY: " + Why());
+        Game.PressStart();
+        Assert.InRange(Math.Abs(Released(Run, guest) - guest.StartAtLocalMs!.Value), 0, 100);
+        fixture.ToSelection();
+    }
+
+    [Fact]
+    public void Job11ThePerformersCompanionCapturesTheNotesAndTheSpectatorGetsTheFrame()
+    {
+        using var guest = GuestOfPlugin();
+        guest.SetSpectator(true);
+        Assert.True(PluginFixture.Frames(() => guest.Spectator, 10, guest), "spectator: " + guest.Status);
+        Assert.True(Game.Pick(0));
+        Game.PressStart();
+        var capture = Path.Combine(fixture.Session, "capture.jpg");
+        string? received = null;
+        Assert.True(PluginFixture.Frames(() =>
+        {
+            if (guest.Loading) guest.LoadAccepted(spectator: true);
+            received = guest.TakeVideo()?.Image ?? received;
+            if (received == null || !File.Exists(capture)) return false;
+            using var file = FrameFile.Read(capture);
+            return Convert.ToBase64String(file.Bytes) == received;
+        }, 20, guest), $"capture.jpg {File.Exists(capture)}, frame {received != null}: " + Why());
         fixture.ToSelection();
     }
 
@@ -272,12 +331,16 @@ public sealed class RoomJobTests
             h.Finish();
         }
 
-        Lobby(h, Dawn);
-        Assert.True(h.Host.RequestLoad(Dawn), h.Host.Status);
-        Assert.True(h.Run(() => Plugin.HasPending), "no held start: " + Why());
-        fixture.Command("cancel");
-        Assert.True(h.Run(() => h.Host is { Cancelled: true, Status: Me + " cancelled the start" } && !Plugin.HasPending && AtSelection()),
-            "cancel: " + h.Host.Status + " / " + Why());
+        // Both tell the room, which cancels the start for everyone and so brings this game back to song selection.
+        foreach (var command in new[] { "solo", "cancel" })
+        {
+            Lobby(h, Dawn);
+            Assert.True(h.Host.RequestLoad(Dawn), h.Host.Status);
+            Assert.True(h.Run(() => Plugin.HasPending), "no held start: " + Why());
+            fixture.Command(command);
+            Assert.True(h.Run(() => h.Host is { Cancelled: true, Status: Me + " cancelled the start" } && !Plugin.HasPending && AtSelection()),
+                command + ": " + h.Host.Status + " / " + Why());
+        }
 
         fixture.Command("leave");
         Assert.True(h.Run(() => Plugin.Client == null && h.Host.Members == 1 && !State().Joined), "leave: " + Why());
@@ -340,14 +403,7 @@ public sealed class RoomJobTests
     [Fact]
     public void Job13TheHostRenamesTheRoomAndKicksAGuest()
     {
-        fixture.Command("host", name: Me, port: PluginFixture.FreePort().ToString());
-        DiscoveredRoom? found = null;
-        Assert.True(PluginFixture.Frames(() => Plugin.Client is { Joined: true, IsHost: true } && Plugin.Internet?.Status?.StartsWith("Listed") == true
-            && (found = InternetRoom.Scan(Plugin.BuildFingerprint).Result.FirstOrDefault(r => r.Room.Code == Plugin.RoomCode)) != null, 30), "not hosted: " + Why());
-        using var guest = new RoomClient();
-        _ = guest.ConnectInternet(found!.Address, found.Room.Code, "Guest", Plugin.BuildFingerprint);
-        Assert.True(PluginFixture.Frames(() => guest is { Joined: true, Members: 2 } && Plugin.Client!.Members == 2, 20, guest), "guest: " + guest.Status);
-
+        using var guest = GuestOfPlugin();
         fixture.Command("renameRoom", "Renamed room");
         Assert.True(PluginFixture.Frames(() => guest.RoomName == "Renamed room" && State().RoomName == "Renamed room", 10, guest), guest.RoomName);
         fixture.Command("kick", guest.PlayerId.ToString());

@@ -31,8 +31,6 @@ public sealed class InternetRoom : IDisposable
 
     /// <summary>The latest step or failure, one line.</summary>
     public string? Status => status;
-    /// <summary>The room's wss:// address once the tunnel has announced it.</summary>
-    public string? Address => address;
 
     /// <summary>The directory's base URL: the first non-blank line of room-directory.txt in the data folder.</summary>
     public static string SettingPath => Path.Combine(Plugin.DataDir, "room-directory.txt");
@@ -56,7 +54,6 @@ public sealed class InternetRoom : IDisposable
             tunnel.Start();
             tunnel.BeginOutputReadLine();
             tunnel.BeginErrorReadLine();
-            _ = Deadline();
         }
         catch (Exception e) { tunnel = null; status = "Tunnel failed: " + e.Message; }
     }
@@ -89,14 +86,6 @@ public sealed class InternetRoom : IDisposable
         status = address == null
             ? $"Tunnel failed: exited with code {code}" + (lastLine.Length > 0 ? ": " + lastLine : "")
             : $"Tunnel stopped (code {code}); room no longer reachable";
-    }
-
-    async Task Deadline()
-    {
-        try { await Task.Delay(TimeSpan.FromSeconds(60), stop.Token); } catch (OperationCanceledException) { return; }
-        if (address != null || tunnel is null or { HasExited: true }) return;
-        status = "Tunnel failed: no address announced within 60 s";
-        try { tunnel.Kill(true); } catch (Exception) { }
     }
 
     async Task List(string wss)

@@ -29,17 +29,11 @@ public sealed class WebSocketStream : Stream
         return n;
     }
 
-    public override Task<int> ReadAsync(byte[] buffer, int index, int length, CancellationToken token)
-        => ReadAsync(buffer.AsMemory(index, length), token).AsTask();
-
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> source, CancellationToken token = default)
         => socket.SendAsync(source, WebSocketMessageType.Binary, true, token);
 
-    public override Task WriteAsync(byte[] buffer, int index, int length, CancellationToken token)
-        => WriteAsync(buffer.AsMemory(index, length), token).AsTask();
-
-    public override int Read(byte[] buffer, int index, int length) => ReadAsync(buffer, index, length, default).GetAwaiter().GetResult();
-    public override void Write(byte[] buffer, int index, int length) => WriteAsync(buffer, index, length, default).GetAwaiter().GetResult();
+    public override int Read(byte[] buffer, int index, int length) => ReadAsync(buffer.AsMemory(index, length)).AsTask().GetAwaiter().GetResult();
+    public override void Write(byte[] buffer, int index, int length) => WriteAsync(buffer.AsMemory(index, length)).AsTask().GetAwaiter().GetResult();
     public override void Flush() { }
     public override bool CanRead => true;
     public override bool CanWrite => true;

@@ -7,7 +7,7 @@ namespace WindowCapture;
 /// <summary>One grabbed window: the whole frame, its client area's size and offset inside it, and its pixels.</summary>
 public sealed class WindowFrame : IDisposable
 {
-    public const int FrameWidth = 1296, FrameHeight = 759, ClientWidth = 1280, ClientHeight = 720, OffsetX = 8, OffsetY = 31;
+    public const int FrameWidth = 1296, FrameHeight = 759, ClientWidth = 1280, ClientHeight = 720, OffsetX = 8, OffsetY = 31, Quality = 70;
     public int Width => Image.Width;
     public int Height => Image.Height;
     public SKImage Image { get; }
@@ -32,13 +32,13 @@ public sealed class WindowFrame : IDisposable
     }
 
     /// <summary>Crops (x, y, width, height) of the frame, scales it to outWidth x outHeight and encodes a JPEG.</summary>
-    public byte[] Jpeg(int x, int y, int width, int height, int outWidth, int outHeight, int quality = 70)
+    public byte[] Jpeg(int x, int y, int width, int height, int outWidth, int outHeight)
     {
         using var surface = SKSurface.Create(new SKImageInfo(outWidth, outHeight));
         surface.Canvas.DrawImage(Image, SKRect.Create(x, y, width, height), SKRect.Create(outWidth, outHeight),
             new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None), null);
         using var image = surface.Snapshot();
-        using var data = image.Encode(SKEncodedImageFormat.Jpeg, quality);
+        using var data = image.Encode(SKEncodedImageFormat.Jpeg, Quality);
         return data.ToArray();
     }
 
