@@ -49,7 +49,7 @@ public sealed class RoomJobTests
         /// <summary>Game frames until the condition holds; the host answers a load as the plug-in does and plays its feed.</summary>
         public bool Run(Func<bool> condition, double seconds = 20) => PluginFixture.Frames(() =>
         {
-            if (Host.Loading && Host.PendingLoad is { } load) { Host.LoadAccepted(); Host.Ready(load); }
+            AnswerLoad(Host);
             double now = Host.LocalNowMs;
             if (Feed is { } f && Host.RoundActive && now >= Host.StartAtLocalMs && now >= nextScore)
             { nextScore = now + 100; Host.Score(f.Score, f.Combo, now - Host.StartAtLocalMs!.Value, false, false, f.Accuracy); }
@@ -79,6 +79,12 @@ public sealed class RoomJobTests
         _ = guest.ConnectInternet(found!.Address, found.Room.Code, "Guest", Plugin.BuildFingerprint);
         Assert.True(PluginFixture.Frames(() => guest is { Joined: true, Members: 2, ClockReady: true } && Plugin.Client!.Members == 2, 20, guest), "guest: " + guest.Status);
         return guest;
+    }
+
+    /// <summary>A test-side performer answers a load as the plug-in does: accepts it and reports the chart ready.</summary>
+    static void AnswerLoad(RoomClient client)
+    {
+        if (client.Loading && client.PendingLoad is { } load) { client.LoadAccepted(); client.Ready(load); }
     }
 
     Hosted HostInTest(string? build = null) => new(fixture.TunnelPath, build ?? Plugin.BuildFingerprint);
@@ -233,11 +239,7 @@ public sealed class RoomJobTests
     public void Job07AsHostThePickAndTheStartReachTheGuestAndBothStartTogether()
     {
         using var guest = GuestOfPlugin();
-        bool Run(Func<bool> condition) => PluginFixture.Frames(() =>
-        {
-            if (guest.Loading && guest.PendingLoad is { } load) { guest.LoadAccepted(); guest.Ready(load); }
-            return condition();
-        }, 30, guest);
+        bool Run(Func<bool> condition) => PluginFixture.Frames(() => { AnswerLoad(guest); return condition(); }, 30, guest);
         Assert.True(Game.Pick(1));
         Assert.True(Run(() => guest.Selection == Selected() && Selected() == "dawn/1/6/False"), "the pick did not reach the guest: " + guest.Selection);
         Assert.True(guest.SetLobbyReady(true) && Run(() => Plugin.Client!.EveryoneLobbyReady), "READY: " + Why());
