@@ -11,6 +11,7 @@ internal static class LiveOverlay
     private static readonly string FilePath = Path.Combine(Plugin.DataDir, "overlay.json");
     internal static OverlaySettings Settings { get; private set; } = new();
     private static OverlaySettings initial = new();
+    private static float initialScale = 1;
     private static readonly CardLayoutCache layout = new();
     private static readonly PlayerTextCache playerText = new();
     private static readonly Dictionary<int,(string Source, Texture2D Texture, double Retry)> avatars = [];
@@ -88,8 +89,8 @@ internal static class LiveOverlay
             style.wordWrap = false;
             style.fontSize = Math.Clamp(Screen.height / 35, 14, 30);
             chatMeasure ??= new GUIContent();
-            // A lower depth draws in front, so flying chat sits above the overlay at -100. The old
-            // color and depth are restored in finally even after an error.
+            // Draw calls this after the overlay panel, so flying chat sits above it. The old color
+            // and depth are restored in finally even after an error.
             GUI.depth = -200;
             GUI.color = Color.white;
             foreach (var comment in chatTimeline.Active)
@@ -356,7 +357,7 @@ internal static class LiveOverlay
                 // The snapshot of Settings and the pointer origin are taken at press time; drag
                 // and resize add the pointer offset to this snapshot, not to the previous frame,
                 // so small steps do not build up error.
-                dragging=!resizing&&new Rect(bounds.x,bounds.y,bounds.width,36*Scale).Contains(p);origin=p;initial=Settings;
+                dragging=!resizing&&new Rect(bounds.x,bounds.y,bounds.width,36*Scale).Contains(p);origin=p;initial=Settings;initialScale=Math.Max(.2f,Scale);
             }
             if(down&&dragging)Settings = Settings with {
                 X = Math.Clamp(initial.X + (p.x - origin.x) / Math.Max(1, Screen.width - bounds.width - 16), 0, 1),
@@ -364,7 +365,7 @@ internal static class LiveOverlay
             };
             // Size changes are divided by the scale in force at press time, so the panel corner
             // follows the pointer. Example: at scale 2, a 100-pixel drag adds 50 to Width.
-            if(down&&resizing)Settings=(Settings with {Width=initial.Width+(p.x-origin.x)/initial.Scale,Height=initial.Height+(p.y-origin.y)/initial.Scale}).Sanitize();
+            if(down&&resizing)Settings=(Settings with {Width=initial.Width+(p.x-origin.x)/initialScale,Height=initial.Height+(p.y-origin.y)/initialScale}).Sanitize();
             // Settings are written only when a drag or resize ends, not on each frame while it
             // moves.
             if(!down&&wasDown&&(dragging||resizing)){dragging=resizing=false;Save();}
@@ -418,8 +419,7 @@ internal static class LiveOverlay
     {
         // All drawing happens only in Repaint events, so layout and input events do no work here.
         if (UnityEngine.Event.current.type != EventType.Repaint) return;
-        DrawFlyingChat();
-        if (!Visible) return;
+        if (!Visible) { DrawFlyingChat(); return; }
         var old = GUI.color;var depth=GUI.depth;
         try
         {
@@ -453,7 +453,7 @@ internal static class LiveOverlay
         // The stale-avatar sweep runs only when a new roster array is returned; avatars of players
         // no longer listed are destroyed and removed.
         if(!ReferenceEquals(avatarRoster,players)){avatarRoster=players;
-            foreach(var id in avatars.Keys.Where(id=>!players.Any(p=>p.Id==id)).ToArray()){if(avatars[id].Texture!=null)UnityEngine.Object.Destroy(avatars[id].Texture);avatars.Remove(id);}
+            foreach(var id in avatars.Keys.Where(id=>players?.Any(p=>p.Id==id)!=true).ToArray()){if(avatars[id].Texture!=null)UnityEngine.Object.Destroy(avatars[id].Texture);avatars.Remove(id);}
         }
         var roundStarted=Plugin.Client?.RoundActive==true||PlatinaLab.Main.Director.PlayDirector.Instance?.IsGameStarted==true;
         int drawnRows=0;
@@ -521,5 +521,6 @@ internal static class LiveOverlay
             DrawChatPanel(new Rect(bounds.x + 6, bounds.yMax - chatHeight, bounds.width - 12, chatHeight - 4), scale);
         if (Settings.Editing) GUI.Label(new Rect(bounds.xMax - 24, bounds.yMax - 24, 24, 24), "◢",text);
         }catch(Exception e){Error(e);}finally{GUI.color=old;GUI.depth=depth;}
+        DrawFlyingChat();
     }
 }

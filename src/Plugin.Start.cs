@@ -308,7 +308,7 @@ public sealed partial class Plugin : BasePlugin
         {
             // A partly built host is disposed so the next attempt does not find a stale Server or
             // Client.
-            Server?.Dispose(); Server = null; Client = null;
+            Server?.Dispose(); Server = null; Client?.Dispose(); Client = null;
             Status = error.Message; Event("network_error", new { error = error.Message });
         }
     }

@@ -238,8 +238,11 @@ public sealed class RoomJobTests
     [Fact]
     public void Job07AsHostThePickAndTheStartReachTheGuestAndBothStartTogether()
     {
+        // A chart started before hosting (held at the plus warning) goes back to selection with the READY prompt.
+        Assert.True(Game.Pick(5) && Game.PressStart());
         using var guest = GuestOfPlugin();
         bool Run(Func<bool> condition) => PluginFixture.Frames(() => { AnswerLoad(guest); return condition(); }, 30, guest);
+        Assert.True(Game.AnswerWarning(true) && Run(() => AtSelection() && State().Status.Contains("READY를 눌러야")), Why());
         Assert.True(Game.Pick(1));
         Assert.True(Run(() => guest.Selection == Selected() && Selected() == "dawn/1/6/False"), "the pick did not reach the guest: " + guest.Selection);
         Assert.True(guest.SetLobbyReady(true) && Run(() => Plugin.Client!.EveryoneLobbyReady), "READY: " + Why());

@@ -47,7 +47,9 @@ public sealed class RoomClient : IDisposable {
         if (nativeReadyPattern == pattern) return;
         nativeReadyPattern = pattern;
         Event?.Invoke("client_native_ready_observed", new { Round, IsHost, pattern, Loading });
-        if (IsHost && !Loading && !RoundActive && !loadRequested && !RequestLoad(pattern)) { Cancel("Host cannot request loading: joined host and an idle round required"); return; }
+        // A joined host is refused here only while performers are not READY; the prompt
+        // RequestLoad set stays as the reason.
+        if (IsHost && !Loading && !RoundActive && !loadRequested && !RequestLoad(pattern)) { Cancel(Joined && Members >= 1 ? Status : "Host cannot request loading: joined host and an idle round required"); return; }
         AcceptNativeLoad();
     }
     void AcceptNativeLoad() {
@@ -182,7 +184,7 @@ public sealed class RoomClient : IDisposable {
         // If the inbox already holds more than 256 messages, the connection is closed instead of
         // letting memory grow. The Closed callback then queues a disconnect, which Pump turns into
         // a reset.
-        if (inbox.Count > 256) { peer?.Dispose(); return; }
+        if (inbox.Count > 256 && msg.Kind != "disconnected") { peer?.Dispose(); return; }
         inbox.Enqueue(msg);
     }
     public void Pump() {
